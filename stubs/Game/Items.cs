@@ -23,7 +23,7 @@ public class StatsManager : MonoBehaviour
     {
         itemDictionary.Clear();
         Item upgrade = NewItem("Item Upgrade Player Grab Range", "Grab Range Upgrade", 2000f, 3000f, new Color(0.9f, 0.6f, 0.1f), typeof(ItemUpgradePlayerGrabRange));
-        Material panel = NewMaterial("Upgrade Panel", 320, 512, Color.white);
+        Material panel = NewMaterial("Upgrade Panel", 320, 512, new Color(0.8f, 0.8f, 0.8f));
         Renderer body = upgrade.prefab.Prefab.GetComponentsInChildren<Renderer>(true)[0];
         body.sharedMaterials = new[] { body.sharedMaterials[0], panel };
         NewChild(upgrade.prefab.Prefab, "Panel Back").sharedMaterials = new[] { panel };
