@@ -223,7 +223,14 @@ namespace ReviveAll
             // Drawing only during Repaint avoids drawing the overlay more than once per frame for
             // the layout and input events.
             if (Event.current.type != EventType.Repaint) return;
-            if (!Cover && !PromptOpen) return;
+            if (!Cover && !PromptOpen)
+            {
+                // Übrige Revives für jeden Spieler: Host die eigene Zählung, Clients den Wert aus dem Room
+                if (!GetDisplay(out int left)) return;
+                EnsureStyles();
+                GUI.Label(new Rect(0, 0, Screen.width, Screen.height / 20f), "Revives left: " + left, infoStyle);
+                return;
+            }
 
             if (blackTex == null)
             {
