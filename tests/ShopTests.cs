@@ -76,7 +76,7 @@ public class ShopTests
     {
         LoadWithCardImage(Template);
         Material[] revive = Materials(Catalog("Item Revive All"));
-        Assert.Equal(new[] { 256, 8, 8 }, revive.Select(m => m.mainTexture.width));
+        Assert.Equal(new[] { 512, 8, 8 }, revive.Select(m => m.mainTexture.width));
         Assert.Equal(new[] { new Color(0.9f, 0.6f, 0.1f), Color.white, Color.white }, revive.Select(m => m.colors["_Color"]));
         Material templatePanel = Materials(Catalog(Template))[1];
         Assert.Equal((320, new Color(0.8f, 0.8f, 0.8f)), (templatePanel.mainTexture.width, templatePanel.colors["_Color"]));
@@ -130,7 +130,7 @@ public class ShopTests
         Session.Level();
         Session.Run("load", "key F10");
         string[] files = Directory.GetFiles(Path.Combine(Session.Dir, "BepInEx", "ReviveAll_textures"), "*.png");
-        Assert.Equal(new[] { "256x256", "320x512" }, files.Select(f => ImageResult.FromMemory(File.ReadAllBytes(f))).Select(i => i.Width + "x" + i.Height).OrderBy(s => s));
+        Assert.Equal(new[] { "320x512", "512x512" }, files.Select(f => ImageResult.FromMemory(File.ReadAllBytes(f))).Select(i => i.Width + "x" + i.Height).OrderBy(s => s));
 
         Plugin.TemplateItem.Value = "Item Nope";
         Session.Run("key F10");

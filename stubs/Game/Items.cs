@@ -47,7 +47,7 @@ public class StatsManager : MonoBehaviour
         attributes.itemName = attributes.promptName = displayName;
         attributes.itemAssetName = assetName;
         prefab.AddComponent(behaviour);
-        NewChild(prefab, "Mesh").sharedMaterials = new[] { NewMaterial(displayName + " Body", 256, 256, color) };
+        NewChild(prefab, "Mesh").sharedMaterials = new[] { NewMaterial(displayName + " Body", 512, 512, color) };
         return item;
     }
 
