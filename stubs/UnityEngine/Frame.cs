@@ -22,10 +22,11 @@ namespace UnityEngine
                 if (c.owner == null || c.Ready() && c.Step()) Coroutine.running.Remove(c);
             }
             Drawn.Clear();
+            List<MonoBehaviour> drawing = Behaviours();
             foreach (EventType type in new[] { EventType.Layout, EventType.Repaint })
             {
                 Event.current = new Event { type = type };
-                foreach (MonoBehaviour b in Behaviours()) MonoBehaviour.Send(b, "OnGUI");
+                foreach (MonoBehaviour b in drawing) MonoBehaviour.Send(b, "OnGUI");
             }
             Input.down = new KeyCode[0];
         }
