@@ -183,30 +183,35 @@ namespace ReviveAll
 
                         string file = Sanitize(name + "_" + r.name + "_" + m.name + "_" + prop + "_" + tex.name) + ".png";
                         string path = Path.Combine(dir, file);
+                        RenderTexture prev = RenderTexture.active;
+                        RenderTexture rt = null;
+                        Texture2D readable = null;
                         try
                         {
                             // Drawing the texture into a RenderTexture and reading it back also
                             // works for textures whose pixels are not readable from the CPU.
-                            RenderTexture rt = RenderTexture.GetTemporary(tex.width, tex.height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
+                            rt = RenderTexture.GetTemporary(tex.width, tex.height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
                             Graphics.Blit(tex, rt);
-                            RenderTexture prev = RenderTexture.active;
                             RenderTexture.active = rt;
-                            Texture2D readable = new Texture2D(tex.width, tex.height, TextureFormat.RGBA32, false);
+                            readable = new Texture2D(tex.width, tex.height, TextureFormat.RGBA32, false);
                             readable.ReadPixels(new Rect(0, 0, tex.width, tex.height), 0, 0);
                             readable.Apply();
-                            // The previously active RenderTexture is put back so what the game is
-                            // rendering is not affected.
-                            RenderTexture.active = prev;
-                            RenderTexture.ReleaseTemporary(rt);
 
                             File.WriteAllBytes(path, (byte[])encode.Invoke(null, new object[] { readable }));
-                            UnityEngine.Object.Destroy(readable);
                             count++;
                             Log.LogInfo($"Textur exportiert: {file} ({tex.width}x{tex.height}, Material '{m.name}', Eigenschaft {prop})");
                         }
                         catch (Exception e)
                         {
                             Log.LogWarning("Export fehlgeschlagen für " + tex.name + ": " + e.Message);
+                        }
+                        finally
+                        {
+                            // The previously active RenderTexture is put back so what the game is
+                            // rendering is not affected, also when reading back or encoding fails.
+                            RenderTexture.active = prev;
+                            if (rt != null) RenderTexture.ReleaseTemporary(rt);
+                            if (readable != null) UnityEngine.Object.Destroy(readable);
                         }
                     }
                 }

@@ -723,6 +723,7 @@ namespace ReviveAll
             if (attributes == null)
             {
                 Log.LogError("Geklontes Prefab hat kein ItemAttributes.");
+                UnityEngine.Object.Destroy(holder);
                 return null;
             }
             SetMember(attributes, "item", item);
@@ -762,6 +763,7 @@ namespace ReviveAll
             if (register == null)
             {
                 Log.LogError("REPOLib.Modules.Items.RegisterItem(ItemAttributes) nicht gefunden.");
+                UnityEngine.Object.Destroy(holder);
                 return null;
             }
 
@@ -773,6 +775,12 @@ namespace ReviveAll
             {
                 prefabRef = register.Invoke(null, new object[] { attributes });
             }
+            catch
+            {
+                // A failed attempt leaves no holder behind; the next attempt makes a new one.
+                UnityEngine.Object.Destroy(holder);
+                throw;
+            }
             finally
             {
                 // The restore runs in finally so the statistics are put back even if the register
@@ -782,6 +790,7 @@ namespace ReviveAll
             if (prefabRef == null)
             {
                 Log.LogError("REPOLib hat keine PrefabRef geliefert.");
+                UnityEngine.Object.Destroy(holder);
                 return null;
             }
 
