@@ -47,12 +47,12 @@ namespace ReviveAll
             Plugin.Log.LogInfo("ItemPurchase: " + itemName);
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
 
-            if (itemName == "Item Revive All")
+            if (itemName == Plugin.ItemAssetName)
             {
                 Plugin.Bonus++;
                 Plugin.Log.LogInfo($"Wiederbelebung gekauft, übrig: {Plugin.RevivesLeft}");
             }
-            else if (itemName == "Item Revive Start Health")
+            else if (itemName == Plugin.StartHealthItemAssetName)
             {
                 Plugin.StartHealthBonus += 10;
                 Plugin.Log.LogInfo($"Revive Start Health gekauft. Zusätzlicher Revive-Startwert: +{Plugin.StartHealthBonus} HP");
