@@ -1,8 +1,6 @@
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
-using Photon.Pun;
 using UnityEngine;
 
 namespace ReviveAll

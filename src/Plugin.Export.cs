@@ -4,7 +4,6 @@ using System.Reflection;
 using ExitGames.Client.Photon;
 using HarmonyLib;
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 
 namespace ReviveAll
