@@ -728,7 +728,7 @@ namespace ReviveAll
             SetMember(attributes, "promptName", displayName);
             SetMember(attributes, "itemAssetName", assetName);
 
-            // 6. Bei Lebensitem LebenHinzufügen abstellen
+            // 6. Bei Lebensitem die Heilung abstellen
             ItemHealthPack healthPack = clone.GetComponent<ItemHealthPack>();
             // A template with a health pack component would otherwise heal the buyer; the effect
             // of this item comes from the shop counters instead.
